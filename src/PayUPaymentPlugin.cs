@@ -311,7 +311,7 @@ public sealed class PayUPaymentPlugin :
             .ConfigureAwait(false);
 
         var status = PayUStatusMapper.Map(result, transactionId);
-        if (status.State != GatewayPaymentState.Paid || status.TransactionId is null)
+        if (status.State != GatewayPaymentState.Settled || status.TransactionId is null)
         {
             throw new InvalidOperationException(
                 "PayU reports no captured payment for the order, so there is nothing to refund.");
