@@ -12,12 +12,15 @@ using Renrelia.Plugins.PayU.Security;
 public class RuleTests
 {
     [Theory]
-    [InlineData(null, "")]
-    [InlineData("25.00", "25.00|")]
-    public void ResponseHash_FollowsPayUsReverseLayout(string? additionalCharges, string prefix)
+    [InlineData(null, "", 5)]
+    [InlineData("25.00", "25.00|", 5)]
+    [InlineData("", "|", 5)]
+    [InlineData(null, "", 10)]
+    public void ResponseHash_FollowsPayUsReverseLayout(string? additionalCharges, string prefix, int userFieldCount)
     {
+        string[] userFields = ["u1", "u2", "u3", "u4", "u5", "", "", "", "", ""];
         var input = new PayUResponseHashInput(
-            "key", "ORD-1", "499.00", "plan", "Asha", "a@example.in", "success", ["u1", "u2", "u3", "u4", "u5"], additionalCharges);
+            "key", "ORD-1", "499.00", "plan", "Asha", "a@example.in", "success", userFields[..userFieldCount], additionalCharges);
 
         Assert.Equal(
             TestHost.Sha512(prefix + "salt|success||||||u5|u4|u3|u2|u1|a@example.in|Asha|plan|499.00|ORD-1|key"),

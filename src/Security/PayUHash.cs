@@ -34,7 +34,8 @@ internal static class PayUHash
     /// <summary>Signed with a browser return or a notification.</summary>
     /// <remarks>
     /// The user fields enter the sequence reversed: PayU signs them in the opposite order to
-    /// the one they are posted in, and a genuine reply fails to verify if that is ignored.
+    /// the one they are posted in, and a genuine reply fails to verify if that is ignored. Only
+    /// udf1 to udf5 are signed; reserved blanks stand in the place of the five after them.
     /// </remarks>
     public static string ForPaymentResponse(PayUResponseHashInput response, string salt)
     {
@@ -42,8 +43,8 @@ internal static class PayUHash
 
         var fields = new List<string>();
 
-        // Additional charges prefix the signed sequence when present.
-        if (!string.IsNullOrEmpty(response.AdditionalCharges))
+        // Additional charges prefix the signed sequence when present, even when empty.
+        if (response.AdditionalCharges is not null)
         {
             fields.Add(response.AdditionalCharges);
         }
@@ -51,7 +52,7 @@ internal static class PayUHash
         fields.Add(salt);
         fields.Add(response.Status);
         fields.AddRange(Enumerable.Repeat(string.Empty, ReservedFieldCount));
-        fields.AddRange(Enumerable.Reverse(response.UserFields));
+        fields.AddRange(Enumerable.Reverse(response.UserFields.Take(UserFieldCount)));
         fields.Add(response.Email);
         fields.Add(response.FirstName);
         fields.Add(response.ProductInfo);
