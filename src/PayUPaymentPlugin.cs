@@ -65,7 +65,7 @@ public sealed class PayUPaymentPlugin :
 
     /// <inheritdoc />
     /// <remarks>PayU India settles only in Indian rupees, whatever the order's ISO 4217 code.</remarks>
-    public string CurrencyCode => "356";
+    public string CurrencyCode => PayUStatusMapper.RupeeNumeric;
 
     /// <inheritdoc />
     public bool AcceptsCurrency(string currencyNumeric) =>
@@ -110,7 +110,7 @@ public sealed class PayUPaymentPlugin :
     /// <inheritdoc />
     /// <remarks>
     /// States the gateway cannot contact, or whose answer is not signed with the salt, read as
-    /// <see cref="GatewayPaymentState.Unknown"/> so the host settles nothing.
+    /// <see cref="GatewayPaymentState.Pending"/> so the host settles nothing.
     /// </remarks>
     public async Task<GatewayPaymentStatus> GetStatusAsync(string gatewayOrderId, CancellationToken ct)
     {
@@ -284,7 +284,7 @@ public sealed class PayUPaymentPlugin :
     private static void RequireRupee(string? currencyNumeric)
     {
         if (currencyNumeric is not null
-            && !string.Equals(currencyNumeric, "356", StringComparison.Ordinal))
+            && !string.Equals(currencyNumeric, PayUStatusMapper.RupeeNumeric, StringComparison.Ordinal))
         {
             throw new ArgumentException(
                 "PayU India settles only in Indian rupees (356).",
