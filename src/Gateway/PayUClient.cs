@@ -14,8 +14,8 @@ namespace Renrelia.Plugins.PayU.Gateway;
 /// <summary>
 /// The only network path the PayU plugin uses.
 ///
-/// Every command is posted to the catalogue's post-service endpoint and rides
-/// <see cref="PluginHttp"/>: the final host must be the catalogue's own, the body
+/// Every command is posted to PayU's post-service endpoint and rides
+/// <see cref="PluginHttp"/>: the final host must be that endpoint's own, the body
 /// is bounded while reading, and cancellation ends the attempt rather than
 /// waiting.
 /// </summary>
@@ -49,9 +49,9 @@ internal sealed class PayUClient
         _http = http;
     }
 
-    /// <summary>Confirms an order the brief carried only as a reply, judged on identity rather than on success alone.</summary>
-    /// <param name="settings">The sign-in and the mode whose catalogue host the gateway takes.</param>
-    /// <param name="endpoints">The host's catalogue, already validated.</param>
+    /// <summary>Reads PayU's own record of a transaction, judged on identity rather than on success alone.</summary>
+    /// <param name="settings">The merchant key and salt.</param>
+    /// <param name="endpoints">PayU's addresses for the settings' region and environment.</param>
     /// <param name="transactionId">The order to confirm.</param>
     /// <param name="ct">
     /// Carries the HOST's deadline. A withdrawn request ends the attempt and the
@@ -70,8 +70,8 @@ internal sealed class PayUClient
     }
 
     /// <summary>Asks the gateway for a refund, under a token this plugin derived from the host's refund identifier.</summary>
-    /// <param name="settings">The sign-in.</param>
-    /// <param name="endpoints">The host's catalogue.</param>
+    /// <param name="settings">The merchant key and salt.</param>
+    /// <param name="endpoints">PayU's addresses.</param>
     /// <param name="payUId">The gateway's identifier for the original payment.</param>
     /// <param name="token">The derived, stable refund token; see <see cref="PayURefundToken"/>.</param>
     /// <param name="amount">The amount being refunded, exactly as the host named it.</param>
@@ -97,8 +97,8 @@ internal sealed class PayUClient
     /// asynchronous, so this is the refund path's way back to a terminal answer,
     /// reachable from the host's own status-refresh path.
     /// </summary>
-    /// <param name="settings">The sign-in.</param>
-    /// <param name="endpoints">The host's catalogue.</param>
+    /// <param name="settings">The merchant key and salt.</param>
+    /// <param name="endpoints">PayU's addresses.</param>
     /// <param name="requestId">The refund's request identifier, its report identifier on its attempt.</param>
     /// <param name="ct">The host's own cancellation.</param>
     /// <returns>The refund's progress.</returns>

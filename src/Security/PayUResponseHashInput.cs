@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Security.Cryptography;
 using Hostpanel.Sdk.Plugins.Diagnostics;
 
 namespace Renrelia.Plugins.PayU.Security;
@@ -10,10 +9,10 @@ namespace Renrelia.Plugins.PayU.Security;
 /// inputs; whether additional charges are present decides which of the two
 /// documented layouts applies.
 /// </summary>
-/// <param name="Key">The sign-in's redacted secret, kept for the canonical string only.</param>
-/// <param name="TransactionId">The order the gateway brief named.</param>
+/// <param name="Key">The merchant key; redacted, kept for the canonical string only.</param>
+/// <param name="TransactionId">The transaction id the reply names.</param>
 /// <param name="Amount">The reply's amount, echoed verbatim.</param>
-/// <param name="ProductInfo">The brief's product name.</param>
+/// <param name="ProductInfo">The product information the checkout was signed with.</param>
 /// <param name="FirstName">The buyer's first name; redacted.</param>
 /// <param name="Email">The buyer's email; redacted.</param>
 /// <param name="Status">The reply's raw status.</param>
