@@ -9,7 +9,7 @@ namespace Renrelia.Plugins.PayU.Gateway;
 /// <summary>
 /// Reads the gateway's JSON replies without believing their shape. Every command
 /// is documented to answer with a top-level <c>status</c> of <c>1</c> on success;
-/// anything else is a reply the caller treats as undurable rather than as proof.
+/// anything else is a reply the caller treats as unconfirmed rather than as proof.
 /// </summary>
 internal static class PayUResponseParser
 {
