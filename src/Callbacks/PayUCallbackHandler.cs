@@ -19,8 +19,6 @@ internal sealed class PayUCallbackHandler
     /// <summary>The route PayU's server-to-server notification is posted to.</summary>
     public const string NotificationRoute = "notify";
 
-    private const int UserFieldCount = 5;
-
     private static readonly PluginReply Refused = new(400);
 
     private readonly PayUSessionStore _sessions;
@@ -92,7 +90,7 @@ internal sealed class PayUCallbackHandler
             Field("firstname"),
             Field("email"),
             Field("status"),
-            Enumerable.Range(1, UserFieldCount).Select(index => Field($"udf{index}")).ToArray(),
+            Enumerable.Range(1, PayUHash.UserFieldCount).Select(index => Field($"udf{index}")).ToArray(),
             form.GetValueOrDefault("additionalCharges"));
 
         return PayUHash.Matches(PayUHash.ForPaymentResponse(input, settings.Salt), form.GetValueOrDefault("hash"));

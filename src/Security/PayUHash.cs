@@ -10,7 +10,7 @@ using System.Text;
 internal static class PayUHash
 {
     private const char Separator = '|';
-    private const int UserFieldCount = 5;
+    public const int UserFieldCount = 5;
     private const int ReservedFieldCount = 5;
 
     /// <summary>Signed with a Checkout request, before it is handed to the customer.</summary>
