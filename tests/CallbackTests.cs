@@ -2,7 +2,7 @@ namespace Renrelia.Plugins.PayU.Tests;
 
 using Hostpanel.Sdk.Plugins.Endpoints;
 
-/// <summary>Jobs 2 and 3: the browser return and the server-to-server notification.</summary>
+/// <summary>The browser return and the server-to-server notification.</summary>
 public class CallbackTests
 {
     private static readonly PluginReply Refused = new(400);

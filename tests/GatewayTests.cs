@@ -4,7 +4,7 @@ using Hostpanel.Sdk.Plugins.Enums;
 using Hostpanel.Sdk.Plugins.Payment;
 using Renrelia.Plugins.PayU.Gateway;
 
-/// <summary>Jobs 4, 5 and 6: status by command, refund, refund state.</summary>
+/// <summary>Status by command, refund and refund state.</summary>
 public class GatewayTests
 {
     [Fact]

@@ -5,7 +5,7 @@ using Hostpanel.Sdk.Plugins.Enums;
 using Hostpanel.Sdk.Plugins.Payment;
 using Renrelia.Plugins.PayU.Sessions;
 
-/// <summary>Jobs 1, 7 and 8: create a payment, currency, settings.</summary>
+/// <summary>Creating a payment, the currency and the settings.</summary>
 public class PaymentTests
 {
     [Fact]
